@@ -26,7 +26,7 @@ internal static class EntryPoint
                 // external scripts read only the latest outcome. The exit code is 0 on success and
                 // 1 on failure.
                 File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher-check.txt"),
-                    "OK JaldaDex / ZHiGriefSrv / " + r.Version);
+                    "OK " + LauncherCore.ProjectName + " / ZHiGriefSrv / " + r.Version);
                 return 0;
             } catch (Exception ex) {
                 File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher-check.txt"), ex.Message);

@@ -29,7 +29,7 @@ internal sealed class LauncherCore {
     private static string ManagedRuntime { get { return Path.Combine(Home, "runtime"); } }
     private const string SkinConfig = "CustomSkinLoader/CustomSkinLoader.json";
     internal const string DefaultServer = "192.168.88.17:25565";
-    private const string Channel = "http://192.168.88.17:18080/";
+    private static readonly string Channel = Environment.GetEnvironmentVariable("ZMINE_CHANNEL") ?? "http://192.168.88.17:18080/";
     private static readonly HttpClient Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseProxy = false }) {
         Timeout = TimeSpan.FromMinutes(20)
     };
@@ -341,7 +341,7 @@ private static void EnsureOfficialFile(string root, RuntimeFile file) {
     }
     private static string ReadChannelText() {
         using (var request = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
-        using (var response = Http.GetAsync(new Uri("https://play.example/updates/channel.json"), HttpCompletionOption.ResponseHeadersRead, request.Token).GetAwaiter().GetResult()) {
+        using (var response = Http.GetAsync(new Uri(Channel + "channel.json"), HttpCompletionOption.ResponseHeadersRead, request.Token).GetAwaiter().GetResult()) {
             response.EnsureSuccessStatusCode();
             using (var stream = response.Content.ReadAsStreamAsync().GetAwaiter().GetResult())
             using (var output = new MemoryStream()) {
@@ -372,7 +372,7 @@ private static void EnsureOfficialFile(string root, RuntimeFile file) {
         // Provider type 24 is the AES-capable RSA provider, which supports SHA-256 signatures; the
         // key is not persisted in the key container.
         using (var key = new RSACryptoServiceProvider(new CspParameters(24) { Flags = CspProviderFlags.NoFlags }) { PersistKeyInCsp = false }) {
-            key.FromXmlString("<RSAKeyValue><Modulus>uZKW/vpxxfulPHC+T3SSweCVK/JnHN3RlW/ZagigjREmsCcNkfdUOnypqZZ8wPt/PhkwbIPyZ3YC5Cy/UKxv2C/Z1GPZb3hqe2b8Qd61qi9aFaVaGbdle8f+MYYlVNFoK8H/v463EZ8wQ7QV/erd+EChckf9FPSB4IS0NI7oWXllEgFpBgpXuoPDwHbdZvmO8e43GnNAHCO84uQsBfA0Ls7STM17m2N6hTgcTUcbxdoKWf7A98qFozO5oAMDthYzma54yD5EN9cKiwHMesziEDlz3G6MoVV5AYEmOZj3Iz9jorviysniJE7BgczNvcT6YD3HXeeKyA24K9EqHLR3cFtoQ7IrbfgaPRYHbVzvuExFw3lwPI4kp618evUOokUEHs9gHiXt2xhKkTlzFoXPaE8Lny9xPD9xXxzcXtQPaLSCzBP+ERBFdPSIaRq6PHHX/kZqvg2teoAhHdKKPayMWG7ya4SZakHQARQrhKOjh0g8doQtnngIqcj3AJMQzUBp</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+            key.FromXmlString(LauncherTrust.PublicKey);
             // The payload is trusted only after the signature over its raw bytes verifies; the
             // cached channel file goes through the same check, so cache tampering is rejected.
             if (!key.VerifyData(payload, (object)CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(envelope.Signature))) throw new InvalidDataException("Подпись обновления не совпала.");
@@ -423,7 +423,7 @@ private static void EnsureOfficialFile(string root, RuntimeFile file) {
         if (Matches(path, asset.Sha256, asset.Bytes)) return path;
         var temporary = path + ".part";
         try {
-            using (var response = Http.GetAsync(new Uri("https://play.example/updates/" + asset.Path), HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult()) {
+            using (var response = Http.GetAsync(new Uri(Channel + asset.Path), HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult()) {
                 response.EnsureSuccessStatusCode();
                 using (var input = response.Content.ReadAsStreamAsync().GetAwaiter().GetResult())
                 using (var output = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None)) {

@@ -1,0 +1,10 @@
+// Stand-in for Java 17 and the Minecraft client it would run: the stand-in update server ships it
+// as <folder>/bin/javaw.exe. It writes the arguments it got, one a line, into
+// javaw-arguments.txt in its working folder (the game folder) and exits.
+using System.IO;
+
+internal static class Javaw {
+    private static void Main(string[] args) {
+        File.WriteAllLines("javaw-arguments.txt", args);
+    }
+}
