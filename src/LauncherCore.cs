@@ -28,7 +28,7 @@ internal sealed class LauncherCore {
     private static readonly string Cache = Path.Combine(Home, "cache");
     private static string ManagedRuntime { get { return Path.Combine(Home, "runtime"); } }
     private const string SkinConfig = "CustomSkinLoader/CustomSkinLoader.json";
-    internal const string DefaultServer = "192.168.88.17:25565";
+    internal static readonly string DefaultServer = Environment.GetEnvironmentVariable("ZMINE_SERVER") ?? "192.168.88.17:25565";
     private static readonly string Channel = Environment.GetEnvironmentVariable("ZMINE_CHANNEL") ?? "http://192.168.88.17:18080/";
     private static readonly HttpClient Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseProxy = false }) {
         Timeout = TimeSpan.FromMinutes(20)
@@ -222,7 +222,7 @@ private static void EnsureOfficialFile(string root, RuntimeFile file) {
     }
 
     internal PlayerCount GetModeStatus() {
-        var address = "play.example:25565";
+        var address = DefaultServer;
         try { address = SelectMode(ReadChannel(true, false)).Server; }
         catch (HttpRequestException) { }
         catch (TaskCanceledException) { }
@@ -396,7 +396,7 @@ private static void EnsureOfficialFile(string root, RuntimeFile file) {
         // A 1.2.0 manifest without project or modes is read as the single-mode layout and mapped
         // onto the current mode.
         if (release.Project == null && release.Modes == null && release.Version == "1.2.0") {
-            return new ModeRelease { Id = CurrentModeId, Name = CurrentModeName, Server = "play.example:25565", Pack = release.Pack };
+            return new ModeRelease { Id = CurrentModeId, Name = CurrentModeName, Server = DefaultServer, Pack = release.Pack };
         }
         if (!string.Equals(release.Project, ProjectName, StringComparison.Ordinal) || release.Modes == null) throw new InvalidDataException("Получен канал обновлений другого проекта.");
         // SingleOrDefault throws if the mode id appears twice, which also rejects the channel.

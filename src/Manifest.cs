@@ -18,9 +18,8 @@ public sealed class ModeRelease
     public string Name { get; set; }
     public string Server
     {
-        // The getter ignores the stored value and always returns this fixed host, whatever the
-        // channel supplied.
-        get { return "game.host.example:25565"; }
+        // The game server's host:port as the channel supplied it.
+        get { return server; }
         set { server = value; }
     }
     public Asset Pack { get; set; }
