@@ -72,14 +72,25 @@ internal sealed class Rig : IDisposable {
         var start = new ProcessStartInfo("mono", "ZMine.exe " + string.Join(" ", Array.ConvertAll(args, delegate (string item) { return "\"" + item + "\""; }))) {
             WorkingDirectory = Folder, UseShellExecute = false
         };
-        start.EnvironmentVariables["ZMINE_LAUNCHER_DATA"] = Data;
-        start.EnvironmentVariables["ZMINE_CHANNEL"] = "http://127.0.0.1:" + UpdatePort + "/";
-        start.EnvironmentVariables["ZMINE_SERVER"] = Server;
+        foreach (var setting in Settings()) start.EnvironmentVariables[setting.Key] = setting.Value;
         using (var process = Process.Start(start)) {
             Assert.True(process.WaitForExit(120000), "ZMine.exe did not exit");
             var result = Path.Combine(Folder, args[0] == "--status" ? "launcher-status.txt" : "launcher-check.txt");
             return process.ExitCode + " " + File.ReadAllText(result);
         }
+    }
+
+    internal Dictionary<string, string> Settings() {
+        return new Dictionary<string, string> {
+            { "ZMINE_LAUNCHER_DATA", Data }, { "ZMINE_CHANNEL", "http://127.0.0.1:" + UpdatePort + "/" }, { "ZMINE_SERVER", Server }
+        };
+    }
+
+    // The arguments the Java stand-in got from the game that a run reported as "0 STARTED <pid>".
+    internal string[] GameArguments(string result) {
+        Assert.StartsWith("0 STARTED ", result);
+        try { Process.GetProcessById(int.Parse(result.Substring(10))).WaitForExit(30000); } catch (ArgumentException) { }
+        return File.ReadAllLines(Path.Combine(Data, "game", "javaw-arguments.txt"));
     }
 
     private static int FreePort() {
