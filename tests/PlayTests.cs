@@ -64,7 +64,7 @@ public sealed class PlayTests {
             Assert.Equal("0 UPDATED", rig.Run("--sync", "Steve", rig.Minecraft));
             rig.StopUpdate();
             Assert.StartsWith("1 ", rig.Run("--join", "Steve", rig.Minecraft));
-            Assert.StartsWith("0 STARTED ", rig.Run("--singleplayer", "Steve", rig.Minecraft));
+            Assert.DoesNotContain("--quickPlayMultiplayer", rig.GameArguments(rig.Run("--singleplayer", "Steve", rig.Minecraft)));
         }
     }
 

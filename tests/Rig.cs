@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -89,8 +90,10 @@ internal sealed class Rig : IDisposable {
     // The arguments the Java stand-in got from the game that a run reported as "0 STARTED <pid>".
     internal string[] GameArguments(string result) {
         Assert.StartsWith("0 STARTED ", result);
-        try { Process.GetProcessById(int.Parse(result.Substring(10))).WaitForExit(30000); } catch (ArgumentException) { }
-        return File.ReadAllLines(Path.Combine(Data, "game", "javaw-arguments.txt"));
+        var file = Path.Combine(Data, "game", "javaw-arguments.txt");
+        // ZMine.exe doesn't wait for the game, which writes its file whole when it runs.
+        for (var wait = 0; wait < 600 && !File.Exists(file); wait++) Thread.Sleep(50);
+        return File.ReadAllLines(file);
     }
 
     private static int FreePort() {

@@ -5,6 +5,9 @@ using System.IO;
 
 internal static class Javaw {
     private static void Main(string[] args) {
-        File.WriteAllLines("javaw-arguments.txt", args);
+        // Written whole under another name first, so a reader never sees half of it.
+        File.WriteAllLines("javaw-arguments.part", args);
+        File.Delete("javaw-arguments.txt");
+        File.Move("javaw-arguments.part", "javaw-arguments.txt");
     }
 }
