@@ -24,7 +24,7 @@ public sealed class CheckTests {
             Assert.Equal("1 Подпись обновления не совпала.", rig.Run("--check", rig.Minecraft));
 
             release = rig.Publish("1.2.5");
-            release.Project = "JaldaDex";
+            release.Project = "Other";
             rig.Serve(StandIn.Sign(release));
             Assert.Equal("1 Получен канал обновлений другого проекта.", rig.Run("--check", rig.Minecraft));
 
