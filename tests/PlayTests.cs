@@ -39,8 +39,8 @@ public sealed class PlayTests {
             var classpath = string.Join(";", new[] {
                 "libraries/cpw/mods/bootstraplauncher/1.1.2/bootstraplauncher-1.1.2.jar", "libraries/net/minecraftforge/fmlloader/1.20.1-47.4.16/fmlloader-1.20.1-47.4.16.jar",
                 "libraries/org/ow2/asm/asm/9.7/asm-9.7.jar", "versions/1.20.1/1.20.1.jar" }.Select(delegate (string file) { return rig.Minecraft + "/" + file; }));
-            Assert.Equal(new[] { "-Xmx6G", "-Dzmine.server.address=" + rig.Server, classpath, "cpw.mods.bootstraplauncher.BootstrapLauncher" },
-                arguments.Intersect(new[] { "-Xmx6G", "-Dzmine.server.address=" + rig.Server, classpath, "cpw.mods.bootstraplauncher.BootstrapLauncher" }));
+            var expected = new[] { "-Xmx6G", "-Dzmine.server.address=" + rig.Server, classpath, "cpw.mods.bootstraplauncher.BootstrapLauncher" };
+            Assert.Equal(expected, arguments.Intersect(expected));
             Assert.Equal("Steve", arguments[arguments.IndexOf("--username") + 1]);
             Assert.Equal("5627dd98e6be3c21b8a8e92344183641", arguments[arguments.IndexOf("--uuid") + 1]);
             Assert.Equal(new[] { "--quickPlayMultiplayer", rig.Server }, arguments.Skip(arguments.Count - 2));
