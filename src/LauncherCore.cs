@@ -510,6 +510,7 @@ private static void EnsureOfficialFile(string root, RuntimeFile file) {
             // The marker is written last, so an install that fails partway is redone on the next
             // run.
             File.WriteAllLines(marker, new[] { version, pack.Sha256 });
+            if (Directory.Exists(previous)) Directory.Delete(previous, true);
         } finally {
             if (Directory.Exists(temporary)) Directory.Delete(temporary, true);
         }

@@ -28,6 +28,7 @@ public sealed class PlayTests {
             // The player's world and options stay; the mods and the skin config are the pack's.
             Assert.Equal(new[] { false, true, true, false }, mine.Select(delegate (string file) { return File.Exists(Path.Combine(game, file)) && File.ReadAllText(Path.Combine(game, file)) == "mine"; }));
             Assert.True(File.Exists(Path.Combine(game, "mods", "classkit-1.2.5.jar")));
+            Assert.Empty(Directory.GetDirectories(rig.Data, "mods-previous-*"));
         }
     }
 
