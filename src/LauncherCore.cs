@@ -555,11 +555,11 @@ private static void EnsureOfficialFile(string root, RuntimeFile file) {
         // install or joining.
         var release = ReadChannel(connect == false, true);
         var mode = SelectMode(release);
-        var lock1 = Path.Combine(Game, "launcher-game.lock");
+        var gameLock = Path.Combine(Game, "launcher-game.lock");
         int old;
         // The lock file holds the last game's process id; launch is refused only while that id
         // still belongs to a javaw process.
-        if (File.Exists(lock1) && int.TryParse(File.ReadAllText(lock1), out old)) {
+        if (File.Exists(gameLock) && int.TryParse(File.ReadAllText(gameLock), out old)) {
             try {
                 if (Process.GetProcessById(old).ProcessName.Equals("javaw", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Сначала закрой Minecraft этой сборки.");
             } catch (ArgumentException) { }
@@ -594,7 +594,7 @@ private static void EnsureOfficialFile(string root, RuntimeFile file) {
             WorkingDirectory = Game, UseShellExecute = false
         };
         var process = Process.Start(start);
-        File.WriteAllText(lock1, process.Id.ToString(CultureInfo.InvariantCulture));
+        File.WriteAllText(gameLock, process.Id.ToString(CultureInfo.InvariantCulture));
         progress.Report("Minecraft запущен · сборка " + release.Version);
         return process;
     }

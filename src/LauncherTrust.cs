@@ -1,9 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 /// <summary>
 /// Holds the launcher's RSA public key in the XML form that RSA.FromXmlString accepts.
 /// </summary>

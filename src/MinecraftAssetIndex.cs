@@ -1,11 +1,4 @@
-using System.IO.Compression;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
-using System.Security.Principal;
-using System.Windows.Forms;
-using System.Security.Cryptography;
-using System.Drawing;
-using System.Web.Script.Serialization;
 
 /// <summary>
 /// Deserialized from the asset index JSON; Objects maps each asset name to its hash and size.
