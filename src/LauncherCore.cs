@@ -375,7 +375,7 @@ private static void EnsureOfficialFile(string root, RuntimeFile file) {
             key.FromXmlString(LauncherTrust.PublicKey);
             // The payload is trusted only after the signature over its raw bytes verifies; the
             // cached channel file goes through the same check, so cache tampering is rejected.
-            if (!key.VerifyData(payload, (object)CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(envelope.Signature))) throw new InvalidDataException("Подпись обновления не совпала.");
+            if (!key.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(envelope.Signature))) throw new InvalidDataException("Подпись обновления не совпала.");
         }
         var release = Json.Deserialize<Release>(Encoding.UTF8.GetString(payload));
         Version version;
