@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -117,23 +116,20 @@ sealed class LauncherWindow : Form
     /// </summary>
     async Task Run(bool? connect)
     {
-        LocalSettings settings = null;
-        Action<string> progressAction = null;
         play.Enabled = solo.Enabled = sync.Enabled = false;
         try
         {
-            settings = new LocalSettings();
+            LocalSettings settings = new LocalSettings();
             settings.Nick = nick.Text.Trim();
-            // The version comes from saved settings, or the default, and is never edited in the
-            // window.
-            settings.Minecraft = this.minecraft;
+            // The Minecraft folder comes from saved settings, or the default, and is never edited
+            // in the window.
+            settings.Minecraft = minecraft;
             settings.MemoryGiB = (int)memory.Value;
-            if (progressAction == null) progressAction = ShowStatus;
             // Progress is created on the UI thread, so reports from the background task reach
             // ShowStatus on that thread.
-            IProgress<string> progress = new Progress<string>(progressAction);
+            IProgress<string> progress = new Progress<string>(ShowStatus);
             // The slow install and launch run off the UI thread so the window stays responsive.
-            Process game = await Task.Run(delegate
+            await Task.Run(delegate
             {
                 return core.Run(settings, connect, progress);
             });
